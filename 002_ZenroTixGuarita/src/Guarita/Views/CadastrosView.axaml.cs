@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace ZenroTix.Guarita.Views;
+
+public partial class CadastrosView : UserControl
+{
+    public CadastrosView()
+    {
+        InitializeComponent();
+    }
+}

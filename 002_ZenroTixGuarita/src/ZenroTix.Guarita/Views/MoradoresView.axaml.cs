@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace ZenroTix.Guarita.Views;
+
+public partial class MoradoresView : UserControl
+{
+    public MoradoresView()
+    {
+        InitializeComponent();
+    }
+}

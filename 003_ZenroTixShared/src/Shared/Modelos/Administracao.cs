@@ -1,0 +1,30 @@
+namespace ZenroTix.Shared;
+
+public record UsuarioDto(
+    Guid Id,
+    string Nome,
+    string Login,
+    Perfil Perfil,
+    bool Ativo);
+
+public record NovoUsuarioRequest(
+    string Nome,
+    string Login,
+    string Senha,
+    Perfil Perfil);
+
+public record AlterarUsuarioRequest(
+    string Nome,
+    Perfil Perfil,
+    bool Ativo,
+    string? NovaSenha);
+
+public record GuaritaDto(
+    Guid Id,
+    string Nome,
+    bool Ativa,
+    DateTime? UltimoContato);
+
+public record GuaritaCriadaResponse(
+    GuaritaDto Guarita,
+    string Chave);

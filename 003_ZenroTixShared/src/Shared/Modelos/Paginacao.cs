@@ -1,0 +1,7 @@
+namespace ZenroTix.Shared;
+
+public record Pagina<T>(
+    IReadOnlyList<T> Itens,
+    int Total,
+    int NumeroPagina,
+    int TamanhoPagina);
