@@ -20,7 +20,7 @@ public class ServicoCadastros
     }
 
     /// <summary>Admin, support e user podem cadastrar.</summary>
-    public static bool PodeCadastrar(Perfil? p) => p is Perfil.Admin or Perfil.Support or Perfil.User;
+    public static bool PodeCadastrar(Perfil? p) => p is Perfil.Administrador or Perfil.Supervisor or Perfil.Sindico;
 
     public bool Permitido => PodeCadastrar(_usuario()?.Perfil);
 

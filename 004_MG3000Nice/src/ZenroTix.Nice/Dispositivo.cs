@@ -1,27 +1,6 @@
 namespace ZenroTix.Nice;
 
 /// <summary>
-/// Tipo de dispositivo do cadastro MG 3000 (nibble alto do byte 0).
-/// </summary>
-public enum TipoDispositivo : byte
-{
-    /// <summary>
-    /// Controle remoto (chaveiro transmissor).
-    /// </summary>
-    ControleRemoto = 0,
-
-    /// <summary>
-    /// Leitor biométrico (digital).
-    /// </summary>
-    Biometria = 2,
-
-    /// <summary>
-    /// Teclado de senha (visitante).
-    /// </summary>
-    Senha = 3
-}
-
-/// <summary>
 /// Cadastro de dispositivo (controle, biometria ou teclado).
 /// </summary>
 public record DispositivoMG3000

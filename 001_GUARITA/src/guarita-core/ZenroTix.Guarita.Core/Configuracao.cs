@@ -3,13 +3,6 @@ using ZenroTix.Nice;
 
 namespace ZenroTix.Guarita.Core;
 
-/// <summary>Um botão grande na tela: o que ele faz, numa linha só.</summary>
-public record BotaoPortao(
-    string Nome,
-    TipoDispositivo Tipo = TipoDispositivo.Portao,
-    int Placa = 1,
-    int Canal = 1);
-
 public record Configuracao
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
@@ -36,7 +29,7 @@ public record Configuracao
     public List<BotaoPortao> Botoes { get; init; } = new()
     {
         new("Portão social"),
-        new("Portão garagem", Canal: 2)
+        new("Portão garagem", Saida: 2)
     };
 
     public static string PastaPadrao =>

@@ -23,7 +23,7 @@ public record GuaritaDto(
     Guid Id,
     string Nome,
     bool Ativa,
-    DateTime? UltimoContato);
+    DateTime? UltimoContato = null);
 
 public record GuaritaCriadaResponse(
     GuaritaDto Guarita,

@@ -5,4 +5,4 @@ namespace ZenroTix.Guarita.Core;
 
 /// <summary>Um botão do portão: liga um receptor/saída da controladora a um nome legível
 /// e ao tipo de receptor que ele dispara.</summary>
-public record BotaoPortao(string Nome, TipoDispositivo TipoReceptor, int Receptor, int Saida);
+public record BotaoPortao(string Nome, TipoDispositivo TipoReceptor = TipoDispositivo.ControleRemoto, int Receptor = 1, int Saida = 1);

@@ -9,7 +9,7 @@ public record VisitanteDto(
     string? Telefone,
     string? Veiculo,
     string? FotoUrl,
-    string? Tag,
-    bool Bloqueado,
-    DateTime AtualizadoEm,
+    string? Tag = null,
+    bool Bloqueado = false,
+    DateTime AtualizadoEm = default,
     bool Excluido = false) : ISincronizavel;

@@ -72,8 +72,8 @@ public class IntegracaoControladora
             Bloco = Protocolo.BlocoDeTexto(blocoTexto),
             Receptores = (byte)d.Receptores,
             Rotulo = rotulo,
-            Marca = veiculo == null ? MarcaVeiculo.NaoInformada : MarcaDe(veiculo.Marca),
-            Cor = veiculo == null ? CorVeiculo.NaoInformada : CorDe(veiculo.Cor),
+            Marca = veiculo == null ? MarcaVeiculo.SemVeiculo : MarcaDe(veiculo.Marca),
+            Cor = veiculo == null ? CorVeiculo.Branco : CorDe(veiculo.Cor),
             Placa = veiculo?.Placa ?? "",
         }, null);
     }
@@ -87,12 +87,12 @@ public class IntegracaoControladora
     public static MarcaVeiculo MarcaDe(string marca)
     {
         var m = SemAcento(marca);
-        if (m.Length == 0) return MarcaVeiculo.Outras;
+        if (m.Length == 0) return MarcaVeiculo.Veiculo;
         if (m == "VW") return MarcaVeiculo.Volkswagen;
         if (m is "CHEVROLET" or "GM") return MarcaVeiculo.Chevrolet;
         foreach (MarcaVeiculo v in Enum.GetValues<MarcaVeiculo>())
             if (SemAcento(v.ToString()) == m) return v;
-        return MarcaVeiculo.Outras;
+        return MarcaVeiculo.Veiculo;
     }
 
     public static CorVeiculo CorDe(string cor)
@@ -105,7 +105,7 @@ public class IntegracaoControladora
         {
             "GRENA" or "VINHO" => CorVeiculo.Vermelho,
             "CHUMBO" or "GRAFITE" => CorVeiculo.Cinza,
-            _ => CorVeiculo.Outros,
+            _ => CorVeiculo.Fantasia,
         };
     }
 
@@ -115,7 +115,7 @@ public class IntegracaoControladora
         MarcaVeiculo.Bmw => "BMW",
         MarcaVeiculo.Gm => "GM",
         MarcaVeiculo.LandRover => "Land Rover",
-        MarcaVeiculo.Outras or MarcaVeiculo.NaoInformada => "",
+        MarcaVeiculo.Veiculo or MarcaVeiculo.SemVeiculo => "",
         _ => m.ToString(),
     };
 
@@ -174,7 +174,7 @@ public class IntegracaoControladora
                         Serial = uint.Parse(d.Serial, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture),
                     }, ct);
                     // NotInMemory: a controladora nunca teve isso, já está como queremos.
-                    if (r is RespostaDispositivo.Ok or RespostaDispositivo.NotInMemory)
+                    if (r is RespostaDispositivo.Ok or RespostaDispositivo.NaoEncontrado)
                     {
                         apagados++;
                         _banco.GravarEstadoControladora(chave, Apagado);
@@ -185,7 +185,7 @@ public class IntegracaoControladora
                 {
                     var r = await mg.GravarAsync(disp, ct);
                     if (r == RespostaDispositivo.Ok) { gravados++; _banco.GravarEstadoControladora(chave, alvo); }
-                    else { falhas++; avisos.Add(r == RespostaDispositivo.FullMemory ? "Memória da controladora cheia." : $"{d.Serial}: a controladora recusou gravar ({r})."); }
+                    else { falhas++; avisos.Add(r == RespostaDispositivo.MemoriaCheia ? "Memória da controladora cheia." : $"{d.Serial}: a controladora recusou gravar ({r})."); }
                 }
             }
             catch (ErroMG3000 ex)
