@@ -27,7 +27,8 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 	public event Action<DispositivoNaoCadastrado>? DispositivoNaoCadastradoLido;
 	public event Action<Exception?>? Desconectado;
 
-	public bool Conectado => _tcp?.Connected ?? false;
+	// O socket continua "Connected" depois que a controladora fecha; a leitura de fundo é quem sabe.
+	public bool Conectado => (_tcp?.Connected ?? false) && _leitura is { IsCompleted: false };
 
 	private readonly SemaphoreSlim _umComandoPorVez = new(1, 1);
 	private readonly LeitorFrames _leitor = new();

@@ -195,6 +195,18 @@ public sealed class SimuladorMG3000 : IAsyncDisposable
         return EmitirEventoAsync(evento);
     }
 
+    /// <summary>Simula um dispositivo não gravado tocando num receptor: envia aos clientes
+    /// a leitura 0x2A com o tipo, o serial, o contador e o aviso de bateria fraca.</summary>
+    public async Task SimularNaoCadastradoAsync(TipoDispositivo tipo, uint serial, ushort contador = 0,
+        bool bateriaFraca = false)
+    {
+        NetworkStream[] dest;
+        lock (_clientes) dest = _clientes.ToArray();
+        foreach (var s in dest)
+            await Enviar(s, 0x00, 0x2A, (byte)tipo, (byte)(serial >> 24), (byte)(serial >> 16), (byte)(serial >> 8),
+                (byte)serial, (byte)(contador >> 8), (byte)contador, (byte)(bateriaFraca ? 0x08 : 0x00));
+    }
+
     /// <summary>Evento assíncrono (resposta 0x04) enviado a todos os clientes.
     /// O quadro sai em dois envios, os 7 primeiros bytes e o restante,
     /// separados por uma pausa curta.</summary>

@@ -10,7 +10,7 @@ public record OpcaoTipoDispositivo(TipoDispositivoAcesso Tipo, string Nome)
     public static readonly List<OpcaoTipoDispositivo> Todos = new()
     {
         new(TipoDispositivoAcesso.ControleRemoto, "Controle remoto"),
-        new(TipoDispositivoAcesso.TagPassivoRfid, "TAG (passivo)"),
+        new(TipoDispositivoAcesso.TagPassivo, "TAG (passivo)"),
         new(TipoDispositivoAcesso.TagAtivo, "TAG ativo"),
         new(TipoDispositivoAcesso.Cartao, "Cartão / chaveiro"),
     };

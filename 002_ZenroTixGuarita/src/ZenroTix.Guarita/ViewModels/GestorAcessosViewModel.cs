@@ -39,7 +39,7 @@ public record ItemUsuario(UsuarioDto Dto)
     public static string NomePerfil(Perfil p) => p switch
     {
         Perfil.Sindico => "Síndico",
-        Perfil.DonoSistema => "Dono do sistema",
+        Perfil.SuperAdmin => "Dono do sistema",
         _ => p.ToString(),
     };
 }

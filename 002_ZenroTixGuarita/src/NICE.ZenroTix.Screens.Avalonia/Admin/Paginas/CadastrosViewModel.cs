@@ -255,7 +255,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     [ObservableProperty] private bool _xAtivo = true;
     public ObservableCollection<ReceptorMarcavel> XReceptores { get; } =
         new(Enumerable.Range(1, 8).Select(i => new ReceptorMarcavel(i)));
-    public bool EhControle => XTipo.Tipo == ZenroTix.Shared.TipoDispositivoAcesso.Controle;
+    public bool EhControle => XTipo.Tipo == ZenroTix.Shared.TipoDispositivoAcesso.ControleRemoto;
     partial void OnXTipoChanged(OpcaoTipoDispositivo value) => OnPropertyChanged(nameof(EhControle));   // #30 (UX)
 
     /// <summary>Recarrega moradores, veículos, domésticos e dispositivos da unidade e as opções de vínculo (+ "Nenhum").</summary>

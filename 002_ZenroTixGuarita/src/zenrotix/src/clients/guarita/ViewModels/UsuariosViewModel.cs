@@ -13,7 +13,7 @@ public partial class UsuariosViewModel : PaginaViewModel
     public override string Titulo => "Usuários e guaritas";
     public override string Icone => "";
 
-    public List<Perfil> Perfis { get; } = [Perfil.Porteiro, Perfil.Admin, Perfil.Portaria, Perfil.Auditor];
+    public List<Perfil> Perfis { get; } = [Perfil.Porteiro, Perfil.Supervisor, Perfil.Sindico, Perfil.Administrador];
 
     public ObservableCollection<ItemUsuario> Usuarios { get; } = [];
     public ObservableCollection<ItemGuarita> Guaritas { get; } = [];
