@@ -11,7 +11,7 @@ namespace ZenroTix.Tests;
 public sealed class Ambiente : IAsyncDisposable
 {
     private readonly WebApplication _servidor;
-    private readonly List<IAsyncDisposable> _fechar = new();
+    private readonly List<Func<Task>> _fechar = new();
     public string Url { get; }
 
     private Ambiente(WebApplication servidor)
@@ -48,12 +48,14 @@ public sealed class Ambiente : IAsyncDisposable
         SegundosEntreSincronizacoes = 1
     };
 
+    public void AoFechar(Func<Task> fechar) => _fechar.Add(fechar);
+
     /// <summary>Uma sessão já logada (fechada junto com o ambiente).</summary>
     public async Task<Sessao> EntrarAsync(string? pasta = null, string login = "sindico", string senha = "sindico123",
         Configuracao? config = null)
     {
         var s = new Sessao(config ?? Config(), pasta ?? NovaPasta());
-        _fechar.Add(s);
+        AoFechar(() => s.DisposeAsync().AsTask());
         await s.EntrarAsync(login, senha);
         return s;
     }
@@ -73,7 +75,7 @@ public sealed class Ambiente : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        foreach (var s in _fechar) await s.DisposeAsync();
+        foreach (var fechar in _fechar) await fechar();
         await _servidor.StopAsync();
         await _servidor.DisposeAsync();
     }

@@ -45,6 +45,21 @@ public class MG3000Testes
     }
 
     [Fact]
+    public async Task Leitura_de_dispositivo_nao_gravado_chega_com_tipo_serial_contador_e_bateria()
+    {
+        await using var sim = new SimuladorMG3000();
+        await using var mg = new ConexaoMG3000("127.0.0.1", sim.Porta);
+        await mg.ConectarAsync();
+        await mg.LerVersaoAsync();
+        var lido = new TaskCompletionSource<DispositivoNaoCadastrado>();
+        mg.DispositivoNaoCadastradoLido += d => lido.TrySetResult(d);
+
+        await sim.SimularNaoCadastradoAsync(TipoDispositivo.ControleRemoto, 0x20FE2E7, 0x1A2B, bateriaFraca: true);
+        Assert.Equal(new DispositivoNaoCadastrado(TipoDispositivo.ControleRemoto, 0x20FE2E7, 0x1A2B, true),
+            await lido.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public void LeitorFrames_junta_partes_separa_quadros_e_descarta_lixo()
     {
         var leitor = new LeitorFrames();

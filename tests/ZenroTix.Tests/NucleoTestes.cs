@@ -31,11 +31,15 @@ public class NucleoTestes
         var a = await amb.EntrarAsync();
         var b = await amb.EntrarAsync();
         var bloco = a.Cadastros.SalvarBloco(Guid.Empty, "Torre 1");
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9];
+        var foto = a.Fotos.Salvar(jpeg);
         await a.Sync.SincronizarAgoraAsync();
         await b.Sync.SincronizarAgoraAsync();
         Assert.Equal("Torre 1", Assert.Single(b.Cadastros.Blocos()).Nome);
+        Assert.Equal(jpeg, File.ReadAllBytes((await b.Fotos.ObterAsync(foto))!));
 
         a.Cadastros.SalvarBloco(bloco.Id, "Torre velha");   // fica na fila de A
+        await Task.Delay(2100);                              // mais que o erro da data das respostas (segundos inteiros)
         b.Cadastros.SalvarBloco(bloco.Id, "Torre nova");
         await b.Sync.SincronizarAgoraAsync();
         await a.Sync.SincronizarAgoraAsync();                // a de A é mais antiga: o servidor ignora
@@ -43,6 +47,21 @@ public class NucleoTestes
         Assert.Equal("Torre nova", Assert.Single(a.Cadastros.Blocos()).Nome);
         Assert.Equal("Torre nova", Assert.Single(b.Cadastros.Blocos()).Nome);
         Assert.Equal(0, a.Sync.Status.Pendentes);
+    }
+
+    [Fact]
+    public async Task Controladora_reconecta_sozinha_quando_volta()
+    {
+        await using var amb = await Ambiente.IniciarAsync();
+        var sim = new SimuladorMG3000();
+        var porta = sim.Porta;
+        var s = await amb.EntrarAsync(config: amb.Config(porta));
+        s.Iniciar();
+        await Ambiente.EsperarAsync(() => s.Controladora.Conectada, "conexão");
+        await sim.DisposeAsync();
+        await Ambiente.EsperarAsync(() => !s.Controladora.Conectada, "queda");
+        await using var deNovo = new SimuladorMG3000(porta);
+        await Ambiente.EsperarAsync(() => s.Controladora.Conectada, "reconexão");
     }
 
     [Fact]

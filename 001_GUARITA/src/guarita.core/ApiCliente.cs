@@ -134,9 +134,7 @@ public class ApiCliente
 
         // A resposta traz a data do servidor: o relogio desta maquina nao e confiavel, e a
         // sincronizacao precisa dessa diferenca para acertar o seu carimbo de horario
-        // (a data vem em segundos inteiros: so muda a diferenca que passa de 1 s, ou o "agora" pula para tras)
-        if (resp.Headers.Date is { } data && (data.UtcDateTime - DateTime.UtcNow - DiferencaRelogio).Duration() > TimeSpan.FromSeconds(1))
-            DiferencaRelogio = data.UtcDateTime - DateTime.UtcNow;
+        if (resp.Headers.Date is { } data) DiferencaRelogio = data.UtcDateTime - DateTime.UtcNow;
         if (resp.Headers.TryGetValues("X-Licenca-Aviso", out var avisos))
             AvisoLicenca = avisos.FirstOrDefault();
         if (resp.StatusCode == HttpStatusCode.Unauthorized && tentarReentrar && _credenciais != null)

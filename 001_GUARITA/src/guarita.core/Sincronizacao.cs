@@ -37,8 +37,22 @@ public sealed class Sincronizador : IAsyncDisposable
         _fotos = fotos;
     }
 
-    /// <summary>"Agora" ajustado pra bater com o relógio do servidor.</summary>
-    public DateTime Agora => DateTime.UtcNow + _api.DiferencaRelogio;
+    /// <summary>"Agora" ajustado pra bater com o relógio do servidor. Nunca volta atrás: a diferença
+    /// vem da data das respostas, em segundos inteiros, e uma alteração não pode sair mais velha que a anterior.</summary>
+    public DateTime Agora
+    {
+        get
+        {
+            lock (_travaAgora)
+            {
+                var agora = DateTime.UtcNow + _api.DiferencaRelogio;
+                return _ultimoAgora = agora > _ultimoAgora ? agora : _ultimoAgora.AddTicks(1);
+            }
+        }
+    }
+
+    private readonly object _travaAgora = new();
+    private DateTime _ultimoAgora;
 
     public void Iniciar(TimeSpan intervalo)
     {
