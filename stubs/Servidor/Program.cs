@@ -29,6 +29,8 @@ public static class ServidorCentral
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dados.json")), Json)!;
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // X-Licenca-Aviso leva acentos: em Latin-1, que é como o HttpClient lê os cabeçalhos
+        builder.WebHost.ConfigureKestrel(k => k.ResponseHeaderEncodingSelector = _ => System.Text.Encoding.Latin1);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
         var app = builder.Build();
         new Estado(dados).Mapear(app);

@@ -45,15 +45,24 @@ public class MG3000Testes
     }
 
     [Fact]
-    public async Task Leitura_de_dispositivo_nao_gravado_chega_com_tipo_serial_contador_e_bateria()
+    public async Task Depois_que_outra_guarita_sai_eventos_e_leituras_chegam_a_que_ficou()
     {
         await using var sim = new SimuladorMG3000();
+        await using (var saiu = new ConexaoMG3000("127.0.0.1", sim.Porta))
+        {
+            await saiu.ConectarAsync();
+            await saiu.LerVersaoAsync();
+        }
         await using var mg = new ConexaoMG3000("127.0.0.1", sim.Porta);
         await mg.ConectarAsync();
         await mg.LerVersaoAsync();
+        var evento = new TaskCompletionSource<EventoMG3000>();
+        mg.EventoRecebido += e => evento.TrySetResult(e);
         var lido = new TaskCompletionSource<DispositivoNaoCadastrado>();
         mg.DispositivoNaoCadastradoLido += d => lido.TrySetResult(d);
 
+        await sim.SimularAcessoAsync(new DispositivoMG3000 { Tipo = TipoDispositivo.Cartao, Serial = 0x1A6841 });
+        Assert.Equal(0x1A6841u, (await evento.Task.WaitAsync(TimeSpan.FromSeconds(5))).Serial);
         await sim.SimularNaoCadastradoAsync(TipoDispositivo.ControleRemoto, 0x20FE2E7, 0x1A2B, bateriaFraca: true);
         Assert.Equal(new DispositivoNaoCadastrado(TipoDispositivo.ControleRemoto, 0x20FE2E7, 0x1A2B, true),
             await lido.Task.WaitAsync(TimeSpan.FromSeconds(5)));

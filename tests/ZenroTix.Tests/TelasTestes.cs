@@ -125,6 +125,11 @@ public class TelasTestes
             shell.Paginas.Select(p => p.Titulo));
         Assert.Equal(("Residencial das Flores", "Sílvia Souza (Síndico)"), (shell.Condominio, shell.Usuario));
         Assert.StartsWith("Licença de teste", shell.AvisoLicenca);
+        var ajustes = Pagina<AjustesViewModel>(shell);
+        await ajustes.SincronizarCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("Sincronizado.", "Online", "Licença de teste, válida até 31/12/2030."),
+            (ajustes.Mensagem, shell.StatusTexto, shell.AvisoLicenca));
         Assert.Matches(@"^\d\d:\d\d:\d\d$", shell.Hora);
         await Ambiente.EsperarAsync(() => shell.ControladoraTexto == "Controladora conectada", "controladora");
 
