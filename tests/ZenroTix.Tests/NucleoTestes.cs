@@ -50,6 +50,24 @@ public class NucleoTestes
     }
 
     [Fact]
+    public async Task Falha_local_na_sincronizacao_vai_para_o_status_e_o_ciclo_segue()
+    {
+        await using var amb = await Ambiente.IniciarAsync();
+        var pasta = Ambiente.NovaPasta();
+        var s = await amb.EntrarAsync(pasta);
+        s.Iniciar();
+        using var con = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(pasta, "guarita.db")}");
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = "INSERT INTO fila (tipo, id, json) VALUES ('BlocoDto', 'x', '{\"id\":')";
+        cmd.ExecuteNonQuery();
+        await Ambiente.EsperarAsync(() => s.Sync.Status is { Online: false, Pendentes: 1, Mensagem: not null }, "o erro no status");
+        cmd.CommandText = "DELETE FROM fila";
+        cmd.ExecuteNonQuery();
+        await Ambiente.EsperarAsync(() => s.Sync.Status.Online, "o ciclo seguinte");
+    }
+
+    [Fact]
     public async Task Controladora_reconecta_sozinha_quando_volta()
     {
         await using var amb = await Ambiente.IniciarAsync();

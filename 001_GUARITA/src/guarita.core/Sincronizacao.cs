@@ -108,6 +108,11 @@ public sealed class Sincronizador : IAsyncDisposable
         {
             // desligando o app; deixa como está.
         }
+        catch (Exception ex)
+        {
+            // Falha aqui mesmo (banco local, item da fila que não se lê): o ciclo segue e o status mostra.
+            AtualizarStatus(false, ex.Message);
+        }
         finally
         {
             _umaPorVez.Release();
