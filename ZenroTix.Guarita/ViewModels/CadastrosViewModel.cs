@@ -38,7 +38,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     // ----- Blocos (pai, so a Admin cria) -----
     [ObservableProperty] private List<BlocoDto> _blocos = new();
     [ObservableProperty] private string _novoBloco = "";
-    [ObservableProperty] private string _novoCodigo = "";      // #02: codigo da controladora
+    [ObservableProperty] private string _novoCodigo = "";      // codigo da controladora
     [ObservableProperty] private string _textoBotaoBloco = "Adicionar";
     private Guid _blocoEditando = Guid.Empty;                  // Guid.Empty = criando; senao, editando
     [RelayCommand]
@@ -159,7 +159,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     [RelayCommand]
     private void SalvarMorador() => Tentar(() =>
     {
-        // #FOTOS: preserva a foto (FotoUrl) já existente do morador.
+        // Preserva a foto (FotoUrl) já existente do morador.
         var fotoMor = _moradorId == Guid.Empty ? null
             : Moradores.FirstOrDefault(x => x.Id == _moradorId)?.FotoUrl;
         var dto = C.SalvarMorador(new MoradorDto(_moradorId, _unidadeId, MNome, MParentesco, MRg, MCpf,
@@ -202,7 +202,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     [ObservableProperty] private string _dFuncao = "";
     [ObservableProperty] private string _dDocumento = "";
     [ObservableProperty] private string _dResponsavel = "";
-    [ObservableProperty] private bool _dSubirDireto;   // #SUBIR_DIRETO (#96)
+    [ObservableProperty] private bool _dSubirDireto;
     [RelayCommand]
     private void NovoDomestico()
     {
@@ -217,7 +217,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     {
         _domesticoId = d.Id; DNome = d.Nome; DFuncao = d.Funcao ?? ""; DDocumento = d.Rg ?? d.Cpf ?? "";
         DResponsavel = d.Responsavel ?? "";
-        DSubirDireto = d.SubirDireto;            // #SUBIR_DIRETO
+        DSubirDireto = d.SubirDireto;
         foreach (var x in DDias) x.Marcado = d.DiasPermitidos.HasFlag(x.Dia);
         FormDomestico = true;
     }
@@ -225,7 +225,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     private void SalvarDomestico() => Tentar(() =>
     {
         var dias = DDias.Where(x => x.Marcado).Aggregate(ZenroTix.Shared.DiasSemana.Nenhum, (a, x) => a | x.Dia);
-        // #FOTOS: preserva a foto (FotoUrl) e a TAG já existentes do doméstico.
+        // Preserva a foto (FotoUrl) e a TAG já existentes do doméstico.
         var domExist = Domesticos.FirstOrDefault(x => x.Id == _domesticoId);
         var dto = C.SalvarDomestico(new DomesticoDto(_domesticoId, _unidadeId, DNome, DFuncao, DDocumento,
             null, DResponsavel, dias, DSubirDireto, domExist?.FotoUrl, domExist?.Tag, true, default, false));
@@ -239,7 +239,7 @@ public partial class CadastrosViewModel : PaginaViewModel
         FormMorador = FormVeiculo = FormDomestico = FormDispositivo = false;
         Capturando = false;
     }
-    // ----- Dispositivos (#32: controles/TAG/cartão da unidade) -----
+    // ----- Dispositivos (controles/TAG/cartão da unidade) -----
     public ObservableCollection<ItemDispositivo> Dispositivos { get; } = new();
     public List<OpcaoTipoDispositivo> TiposDispositivo => OpcaoTipoDispositivo.Todos;
     [ObservableProperty] private bool _formDispositivo;
@@ -256,7 +256,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     public ObservableCollection<ReceptorMarcavel> XReceptores { get; } =
         new(Enumerable.Range(1, 8).Select(i => new ReceptorMarcavel(i)));
     public bool EhControle => XTipo.Tipo == ZenroTix.Shared.TipoDispositivoAcesso.ControleRemoto;
-    partial void OnXTipoChanged(OpcaoTipoDispositivo value) => OnPropertyChanged(nameof(EhControle));   // #30 (UX)
+    partial void OnXTipoChanged(OpcaoTipoDispositivo value) => OnPropertyChanged(nameof(EhControle));
 
     /// <summary>Recarrega moradores, veículos, domésticos e dispositivos da unidade e as opções de vínculo (+ "Nenhum").</summary>
     private void CarregarFilhos()
@@ -304,7 +304,7 @@ public partial class CadastrosViewModel : PaginaViewModel
     private void SalvarDispositivo() => Tentar(() =>
     {
         var serial = XSerial.Trim();
-        // #30 (UX): aceita serial decimal de 8 dígitos, vírgula ("26,689") e prefixo W ("W26689") como Wiegand.
+        // Aceita serial decimal de 8 dígitos, vírgula ("26,689") e prefixo W ("W26689") como Wiegand.
         if (XTipo.Tipo == ZenroTix.Shared.TipoDispositivoAcesso.Cartao
             && serial.Count(char.IsDigit) == 8 && (serial.Contains(' ') || serial.Contains(',') || serial.Contains('-') || serial.StartsWith("W", StringComparison.OrdinalIgnoreCase)))
             serial = Nice.Protocolo.WiegandParaSerial(serial).ToString("X");   // Wiegand -> serial em hex
