@@ -117,8 +117,8 @@ public class ServicoCadastros
             .FirstOrDefault(x => x.Id != d.Id && x.Tipo == d.Tipo && x.Serial == serial);
         if (ja is not null)
         {
-            var uniDone = _banco.Obter<UnidadeDto>(ja.UnidadeId);
-            throw new ArgumentException($"Este dispositivo já está cadastrado na unidade {uniDone?.Numero}.");
+            var unidade = _banco.Obter<UnidadeDto>(ja.UnidadeId);
+            throw new ArgumentException($"Este dispositivo já está cadastrado na unidade {unidade?.Numero}.");
         }
 
         var x = d with

@@ -209,7 +209,7 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 		return (c[2] << 8) | c[3];
 	}
 
-	private async Task<byte[]> Comando67Async(byte opcao, DispositivoMG3000 d, CancellationToken ct)
+	private async Task<byte[]> ComandoDispositivoAsync(byte opcao, DispositivoMG3000 d, CancellationToken ct)
 	{
 		var corpo = new byte[42];
 		corpo[0] = 0x00;
@@ -222,26 +222,26 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 
 	public async Task<RespostaDispositivo> CadastrarAsync(DispositivoMG3000 d, CancellationToken ct = default)
 	{
-		var c = await Comando67Async(0x00, d, ct);
+		var c = await ComandoDispositivoAsync(0x00, d, ct);
 		return (RespostaDispositivo)c[3];
 	}
 
 	public async Task<RespostaDispositivo> EditarAsync(DispositivoMG3000 d, CancellationToken ct = default)
 	{
-		var c = await Comando67Async(0x01, d, ct);
+		var c = await ComandoDispositivoAsync(0x01, d, ct);
 		return (RespostaDispositivo)c[3];
 	}
 
 	public async Task<RespostaDispositivo> ApagarAsync(DispositivoMG3000 d, CancellationToken ct = default)
 	{
-		var c = await Comando67Async(0x04, d, ct);
+		var c = await ComandoDispositivoAsync(0x04, d, ct);
 		return (RespostaDispositivo)c[3];
 	}
 
 	public async Task<DispositivoMG3000?> LerDispositivoAsync(TipoDispositivo tipo, uint serial,
 		CancellationToken ct = default)
 	{
-		var c = await Comando67Async(0x03, new DispositivoMG3000 { Tipo = tipo, Serial = serial }, ct);
+		var c = await ComandoDispositivoAsync(0x03, new DispositivoMG3000 { Tipo = tipo, Serial = serial }, ct);
 		return c[3] == 0 && c.Length == 44 ? DispositivoMG3000.DeBytes(c.AsSpan(4, 39)) : null;
 	}
 
