@@ -28,7 +28,7 @@ public class IntegracaoControladora
     // Conversões entre o mundo do Truth e o da controladora
     // ------------------------------------------------------------------
 
-    public static TipoDispositivo ParaNice(TipoDispositivoAcesso t) => (TipoDispositivo)(byte)t;
+    public static TipoDispositivo ParaNice(TipoDispositivoAcesso t) => (TipoDispositivo)t;
     public static TipoDispositivoAcesso DaNice(TipoDispositivo t) => (TipoDispositivoAcesso)t;
 
     private static string Chave(TipoDispositivoAcesso tipo, string serial) => $"{(int)tipo}:{serial}";

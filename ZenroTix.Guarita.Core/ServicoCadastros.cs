@@ -121,15 +121,14 @@ public class ServicoCadastros
             throw new ArgumentException($"Este dispositivo já está cadastrado na unidade {unidade?.Numero}.");
         }
 
-        var x = d with
+        var salvo = Gravar(d with
         {
             Id = NovoSeVazio(d.Id),
             Serial = serial,
             Rotulo = Opcional(d.Rotulo),
             Receptores = d.Receptores is < 1 or > 255 ? 255 : d.Receptores,
             AtualizadoEm = Agora
-        };
-        var salvo = Gravar(x);
+        });
         DispositivosMudaram?.Invoke();
         return salvo;
     }

@@ -13,7 +13,7 @@ public sealed partial class ServicoControladora
         string detalhe;
         if (alerta || e.Tipo is TipoEvento.DispositivoAcionado or TipoEvento.Passagem)
         {
-            var dono = Enum.IsDefined((TipoDispositivoAcesso)(int)e.TipoDispositivo)
+            var dono = Enum.IsDefined((TipoDispositivoAcesso)e.TipoDispositivo)
                 ? _portaria.DescreverDispositivo(IntegracaoControladora.DaNice(e.TipoDispositivo), e.Serial.ToString("X"))
                 : null;
             detalhe = dono is not null
