@@ -97,11 +97,11 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 
 		switch (frame[1])
 		{
-			case 0x04: EventoRecebido?.Invoke(EventoMG3000.DeBytes(frame.AsSpan(3, 16))); break;
-			case 0x28: EventoRecebido?.Invoke(EventoMG3000.DeBytes(frame.AsSpan(5, 16))); break;
+			case 0x04: EventoRecebido?.Invoke(EventoMG3000.DeBytes(frame.AsSpan(3, EventoMG3000.Tamanho))); break;
+			case 0x28: EventoRecebido?.Invoke(EventoMG3000.DeBytes(frame.AsSpan(5, EventoMG3000.Tamanho))); break;
 			case 0x21:
-				for (int o = 2; o + 16 < frame.Length; o += 16)
-					EventoRecebido?.Invoke(EventoMG3000.DeBytes(frame.AsSpan(o, 16)));
+				for (int o = 2; o + EventoMG3000.Tamanho < frame.Length; o += EventoMG3000.Tamanho)
+					EventoRecebido?.Invoke(EventoMG3000.DeBytes(frame.AsSpan(o, EventoMG3000.Tamanho)));
 				break;
 			case 0x2E:
 				DispositivoNaoCadastradoLido?.Invoke(new DispositivoNaoCadastrado(
@@ -242,7 +242,7 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 		CancellationToken ct = default)
 	{
 		var c = await ComandoDispositivoAsync(0x03, new DispositivoMG3000 { Tipo = tipo, Serial = serial }, ct);
-		return c[3] == 0 && c.Length == 44 ? DispositivoMG3000.DeBytes(c.AsSpan(4, 39)) : null;
+		return c[3] == (byte)RespostaDispositivo.Ok && c.Length == 44 ? DispositivoMG3000.DeBytes(c.AsSpan(4, DispositivoMG3000.Tamanho)) : null;
 	}
 
 	/// <summary>
@@ -288,7 +288,7 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 					throw new ErroMG3000($"A MG3000 parou de responder na leitura ({i} de {total}).");
 				}
 
-				lista.Add(DispositivoMG3000.DeBytes(frame.AsSpan(2, 39)));
+				lista.Add(DispositivoMG3000.DeBytes(frame.AsSpan(2, DispositivoMG3000.Tamanho)));
 			}
 
 			await _stream!.WriteAsync(Protocolo.Montar([0x00, 0x2B]), ct);

@@ -142,18 +142,18 @@ public sealed class SimuladorMG3000 : IAsyncDisposable
                 break;
 
             case 0x43:
-                var dev = DispositivoMG3000.DeBytes(f.AsSpan(3, 39));
+                var dev = DispositivoMG3000.DeBytes(f.AsSpan(3, DispositivoMG3000.Tamanho));
                 var chave = (dev.Tipo, Serial: dev.Serial);
                 var existe = Dispositivos.TryGetValue(chave, out var antigo);
                 switch (f[2])
                 {
                     case 0x00 when existe: await Enviar(s, 0x00, 0x43, 0x00, (byte)RespostaDispositivo.JaCadastrado); break;
-                    case 0x00: Dispositivos[chave] = dev; await Enviar(s, 0x00, 0x43, 0x00, 0x00); break;
+                    case 0x00: Dispositivos[chave] = dev; await Enviar(s, 0x00, 0x43, 0x00, (byte)RespostaDispositivo.Ok); break;
                     case 0x01 when !existe: await Enviar(s, 0x00, 0x43, 0x01, (byte)RespostaDispositivo.NaoEncontrado); break;
-                    case 0x01: Dispositivos[chave] = dev; await Enviar(s, 0x00, 0x43, 0x01, 0x00); break;
+                    case 0x01: Dispositivos[chave] = dev; await Enviar(s, 0x00, 0x43, 0x01, (byte)RespostaDispositivo.Ok); break;
                     case 0x03 when !existe: await Enviar(s, 0x00, 0x43, 0x03, (byte)RespostaDispositivo.NaoEncontrado); break;
-                    case 0x03: await Enviar(s, [0x00, 0x43, 0x03, 0x00, .. antigo!.ParaBytes()]); break;
-                    case 0x04: await Enviar(s, 0x00, 0x43, 0x04, Dispositivos.Remove(chave) ? (byte)0x00 : (byte)0x03); break;
+                    case 0x03: await Enviar(s, [0x00, 0x43, 0x03, (byte)RespostaDispositivo.Ok, .. antigo!.ParaBytes()]); break;
+                    case 0x04: await Enviar(s, 0x00, 0x43, 0x04, Dispositivos.Remove(chave) ? (byte)RespostaDispositivo.Ok : (byte)RespostaDispositivo.NaoEncontrado); break;
                 }
                 break;
         }
@@ -184,7 +184,7 @@ public sealed class SimuladorMG3000 : IAsyncDisposable
     /// com o dispositivo, o receptor e a data e hora atuais.</summary>
     public Task SimularAcessoAsync(DispositivoMG3000 d, int receptor = 1)
     {
-        var evento = new byte[16];
+        var evento = new byte[EventoMG3000.Tamanho];
         evento[0] = d.Tipo == TipoDispositivo.ControleRemoto ? (byte)((d.Serial >>> 24) & 0x0F) : (byte)0;
         evento[1] = (byte)(d.Serial >> 16);
         evento[2] = (byte)(d.Serial >> 8);
