@@ -19,7 +19,7 @@ public class ServicoCadastros
         _usuario = usuario;
     }
 
-    /// <summary>Admin, support e user podem cadastrar.</summary>
+    /// <summary>Administrador, supervisor e síndico podem cadastrar.</summary>
     public static bool PodeCadastrar(Perfil? p) => p is Perfil.Administrador or Perfil.Supervisor or Perfil.Sindico;
 
     public bool Permitido => PodeCadastrar(_usuario()?.Perfil);
