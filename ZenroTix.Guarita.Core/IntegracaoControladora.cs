@@ -173,7 +173,7 @@ public class IntegracaoControladora
                         Tipo = ParaNice(d.Tipo),
                         Serial = uint.Parse(d.Serial, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture),
                     }, ct);
-                    // NotInMemory: a controladora nunca teve isso, já está como queremos.
+                    // NaoEncontrado: a controladora nunca teve isso, já está como queremos.
                     if (r is RespostaDispositivo.Ok or RespostaDispositivo.NaoEncontrado)
                     {
                         apagados++;

@@ -21,5 +21,5 @@ public record PacoteSync
 /// <summary>Resposta do Server após aplicar um pacote de Upload do tablet.</summary>
 public record RespostaSyncUpload(int Aplicados, int IgnoradosMaisAntigos, List<string> Erros);
 
-/// <summary>Resposta enviada ao tablet ao pedir Download (delta até 'AtualizadoApos').</summary>
+/// <summary>Resposta enviada ao tablet ao pedir Download (o que mudou desde o 'Cursor' anterior).</summary>
 public record RespostaSyncDownload(PacoteSync Alteracoes, DateTime Cursor);
