@@ -1,5 +1,4 @@
 using System;
-using ZenroTix.Shared;
 
 namespace ZenroTix.Shared;
 
