@@ -49,7 +49,8 @@ public sealed class ConexaoMG3000 : IAsyncDisposable
 		using (var limite = CancellationTokenSource.CreateLinkedTokenSource(ct))
 		{
 			limite.CancelAfter(TimeSpan.FromSeconds(5));
-			await tcp.ConnectAsync(_host, _porta, limite.Token);
+			try { await tcp.ConnectAsync(_host, _porta, limite.Token); }
+			catch { tcp.Dispose(); throw; }
 		}
 
 		_tcp = tcp;

@@ -79,7 +79,7 @@ public sealed class SimuladorMG3000 : IAsyncDisposable
             }
         }
         catch (Exception) { }
-        finally { lock (_clientes) _clientes.Remove(s); }
+        finally { lock (_clientes) _clientes.Remove(s); s.Dispose(); }
     }
 
     private static int TamanhoPergunta(byte cmd) => cmd switch

@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using ZenroTix.Nice;
 
 namespace ZenroTix.Tests;
@@ -52,6 +53,13 @@ public class MG3000Testes
         {
             await saiu.ConectarAsync();
             await saiu.LerVersaoAsync();
+        }
+        var fim = DateTime.UtcNow.AddSeconds(2);   // a conexão que saiu não fica aberta (CLOSE_WAIT) no simulador
+        while (IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+               .Any(c => c.LocalEndPoint.Port == sim.Porta && c.State == TcpState.CloseWait))
+        {
+            Assert.True(DateTime.UtcNow < fim, "O simulador não fechou a conexão da guarita que saiu.");
+            await Task.Delay(50);
         }
         await using var mg = new ConexaoMG3000("127.0.0.1", sim.Porta);
         await mg.ConectarAsync();
