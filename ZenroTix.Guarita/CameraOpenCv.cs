@@ -30,10 +30,13 @@ public sealed class CameraOpenCv : ICamera, IDisposable
                 }
                 _cap.Set(VideoCaptureProperties.FrameWidth, 640);
                 _cap.Set(VideoCaptureProperties.FrameHeight, 480);
-                return _cap.IsOpened();
+                if (_cap.IsOpened()) return true;
+                Desligar();
+                return false;
             }
             catch (Exception)
             {
+                _cap?.Dispose();
                 _cap = null;
                 return false;
             }

@@ -225,10 +225,10 @@ public partial class CadastrosViewModel : PaginaViewModel
     private void SalvarDomestico() => Tentar(() =>
     {
         var dias = DDias.Where(x => x.Marcado).Aggregate(ZenroTix.Shared.DiasSemana.Nenhum, (a, x) => a | x.Dia);
-        // Preserva a foto (FotoUrl) e a TAG já existentes do doméstico.
+        // Preserva o CPF, a foto (FotoUrl) e a TAG já existentes do doméstico.
         var domExist = Domesticos.FirstOrDefault(x => x.Id == _domesticoId);
         var dto = C.SalvarDomestico(new DomesticoDto(_domesticoId, _unidadeId, DNome, DFuncao, DDocumento,
-            null, DResponsavel, dias, DSubirDireto, domExist?.FotoUrl, domExist?.Tag, true, default, false));
+            domExist?.Cpf, DResponsavel, dias, DSubirDireto, domExist?.FotoUrl, domExist?.Tag, true, default, false));
         FormDomestico = false; CarregarFilhos(); Ok($"{dto.Nome} salvo(a).");
     });
     [RelayCommand]

@@ -57,6 +57,7 @@ public partial class VisitantesViewModel : PaginaViewModel
 
     // ---------- câmera ----------
     [ObservableProperty] private Bitmap? _imagemCamera;
+    partial void OnImagemCameraChanged(Bitmap? oldValue, Bitmap? newValue) => oldValue?.Dispose();
     [ObservableProperty] private bool _cameraLigada;
     [ObservableProperty] private bool _temFoto;
 

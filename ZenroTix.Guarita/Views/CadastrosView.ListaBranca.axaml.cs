@@ -22,6 +22,8 @@ namespace ZenroTix.Guarita.Views
             catch (Exception ex)
             {
                 Debug.WriteLine($"[Cadastros] {ex.Message}");
+                if (DataContext is PaginaViewModel pagina)
+                    (pagina.MensagemErro, pagina.Mensagem) = (true, $"Não foi possível excluir da lista branca: {ex.Message}");
             }
         }
     }

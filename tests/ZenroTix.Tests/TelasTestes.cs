@@ -303,6 +303,22 @@ public class TelasTestes
     }
 
     [AvaloniaFact]
+    public async Task Domestico_editado_guarda_o_cpf()
+    {
+        await using var amb = await Ambiente.IniciarAsync();
+        var s = await amb.EntrarAsync();
+        var unidade = Ambiente.CriarUnidade(s);
+        s.Cadastros.SalvarDomestico(new DomesticoDto(Guid.Empty, unidade.Id, "Maria Lima", null, "12.345.678-9", "123.456.789-01",
+            null, DiasSemana.Segunda, false, null, null, true, default));
+        var c = new CadastrosViewModel(s);
+        c.Recarregar();
+        c.Selecionada = c.Unidades[0];
+        c.EditarDomesticoCommand.Execute(c.Domesticos[0]);
+        c.SalvarDomesticoCommand.Execute(null);
+        Assert.Equal(("12.345.678-9", "12345678901"), (c.Domesticos[0].Rg, c.Domesticos[0].Cpf));
+    }
+
+    [AvaloniaFact]
     public async Task Controladora_envia_e_importa_os_dispositivos_dela_criando_unidades()
     {
         await using var amb = await Ambiente.IniciarAsync();
