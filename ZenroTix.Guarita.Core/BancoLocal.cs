@@ -70,18 +70,21 @@ public sealed class BancoLocal : IDisposable
     /// versão que chega tem o mesmo <see cref="ISincronizavel.AtualizadoEm"/> ou mais recente.</summary>
     public bool Salvar<T>(T dto) where T : ISincronizavel
     {
-        var versao = Consultar<DateTime>("SELECT atualizado_em FROM registros WHERE tipo=$t AND id=$i",
-            r => DateTime.Parse(r.GetString(0), null, System.Globalization.DateTimeStyles.RoundtripKind),
-            ("$t", Tipo<T>()), ("$i", dto.Id.ToString())).FirstOrDefault();
-        if (versao != default && versao > dto.AtualizadoEm) return false;
-        Executar(
-            """
-            INSERT INTO registros (tipo, id, json, atualizado_em, excluido) VALUES ($t, $i, $j, $a, $e)
-            ON CONFLICT (tipo, id) DO UPDATE SET json=$j, atualizado_em=$a, excluido=$e
-            """,
-            ("$t", Tipo<T>()), ("$i", dto.Id.ToString()), ("$j", JsonSerializer.Serialize(dto, Json)),
-            ("$a", dto.AtualizadoEm.ToUniversalTime().ToString("O")), ("$e", dto.Excluido ? 1 : 0));
-        return true;
+        lock (_trava)
+        {
+            var versao = Consultar<DateTime>("SELECT atualizado_em FROM registros WHERE tipo=$t AND id=$i",
+                r => DateTime.Parse(r.GetString(0), null, System.Globalization.DateTimeStyles.RoundtripKind),
+                ("$t", Tipo<T>()), ("$i", dto.Id.ToString())).FirstOrDefault();
+            if (versao != default && versao > dto.AtualizadoEm) return false;
+            Executar(
+                """
+                INSERT INTO registros (tipo, id, json, atualizado_em, excluido) VALUES ($t, $i, $j, $a, $e)
+                ON CONFLICT (tipo, id) DO UPDATE SET json=$j, atualizado_em=$a, excluido=$e
+                """,
+                ("$t", Tipo<T>()), ("$i", dto.Id.ToString()), ("$j", JsonSerializer.Serialize(dto, Json)),
+                ("$a", dto.AtualizadoEm.ToUniversalTime().ToString("O")), ("$e", dto.Excluido ? 1 : 0));
+            return true;
+        }
     }
 
     public List<T> Listar<T>() => Consultar<T>(

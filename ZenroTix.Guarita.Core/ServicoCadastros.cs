@@ -179,8 +179,9 @@ public class ServicoCadastros
         var m = _banco.Listar<MoradorDto>().Count(x => x.UnidadeId == id);
         var v = _banco.Listar<VeiculoDto>().Count(x => x.UnidadeId == id);
         var d = _banco.Listar<DispositivoAcessoDto>().Count(x => x.UnidadeId == id);
-        if (m + v + d > 0)
-            throw new InvalidOperationException($"A unidade tem {m} morador(es), {v} veículo(s) e {d} controle(s)/TAG(s). Exclua-os antes, ou desmarque \"Ativa\".");
+        var dom = _banco.Listar<DomesticoDto>().Count(x => x.UnidadeId == id);
+        if (m + v + d + dom > 0)
+            throw new InvalidOperationException($"A unidade tem {m} morador(es), {v} veículo(s), {dom} doméstico(s) e {d} controle(s)/TAG(s). Exclua-os antes, ou desmarque \"Ativa\".");
         Gravar(u with { Excluido = true, AtualizadoEm = Agora });
     }
 

@@ -47,6 +47,13 @@ public class NucleoTestes
         Assert.Equal("Torre nova", Assert.Single(a.Cadastros.Blocos()).Nome);
         Assert.Equal("Torre nova", Assert.Single(b.Cadastros.Blocos()).Nome);
         Assert.Equal(0, a.Sync.Status.Pendentes);
+
+        for (var i = 0; i < 200; i++)                        // duas gravações ao mesmo tempo: a mais nova fica
+        {
+            var nova = new BlocoDto(Guid.NewGuid(), "nova", a.Sync.Agora.AddSeconds(1));
+            Parallel.Invoke(() => a.Banco.Salvar(nova), () => a.Banco.Salvar(nova with { Nome = "velha", AtualizadoEm = a.Sync.Agora }));
+            Assert.Equal("nova", a.Banco.Obter<BlocoDto>(nova.Id)!.Nome);
+        }
     }
 
     [Fact]

@@ -303,7 +303,7 @@ public class TelasTestes
     }
 
     [AvaloniaFact]
-    public async Task Domestico_editado_guarda_o_cpf()
+    public async Task Domestico_editado_guarda_o_cpf_e_segura_a_exclusao_da_unidade()
     {
         await using var amb = await Ambiente.IniciarAsync();
         var s = await amb.EntrarAsync();
@@ -316,6 +316,10 @@ public class TelasTestes
         c.EditarDomesticoCommand.Execute(c.Domesticos[0]);
         c.SalvarDomesticoCommand.Execute(null);
         Assert.Equal(("12.345.678-9", "12345678901"), (c.Domesticos[0].Rg, c.Domesticos[0].Cpf));
+
+        c.ExcluirUnidadeCommand.Execute(null);
+        Assert.StartsWith("A unidade tem 0 morador(es), 0 veículo(s), 1 doméstico(s)", c.Mensagem);
+        Assert.NotNull(s.Banco.Obter<UnidadeDto>(unidade.Id));
     }
 
     [AvaloniaFact]
