@@ -67,9 +67,9 @@ public sealed class Ambiente : IAsyncDisposable
         return s.Cadastros.SalvarUnidade(new UnidadeDto(Guid.Empty, b.Id, numero, null, null, null, null, null, true, default));
     }
 
-    public static async Task EsperarAsync(Func<bool> condicao, string oQue)
+    public static async Task EsperarAsync(Func<bool> condicao, string oQue, int segundos = 15)
     {
-        for (var fim = DateTime.UtcNow.AddSeconds(15); !condicao(); await Task.Delay(50))
+        for (var fim = DateTime.UtcNow.AddSeconds(segundos); !condicao(); await Task.Delay(50))
             if (DateTime.UtcNow > fim) throw new TimeoutException("Esperando: " + oQue);
     }
 

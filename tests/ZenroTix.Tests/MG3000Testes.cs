@@ -54,13 +54,8 @@ public class MG3000Testes
             await saiu.ConectarAsync();
             await saiu.LerVersaoAsync();
         }
-        var fim = DateTime.UtcNow.AddSeconds(2);   // a conexão que saiu não fica aberta (CLOSE_WAIT) no simulador
-        while (IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
-               .Any(c => c.LocalEndPoint.Port == sim.Porta && c.State == TcpState.CloseWait))
-        {
-            Assert.True(DateTime.UtcNow < fim, "O simulador não fechou a conexão da guarita que saiu.");
-            await Task.Delay(50);
-        }
+        await Ambiente.EsperarAsync(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()   // sem CLOSE_WAIT
+            .Any(c => c.LocalEndPoint.Port == sim.Porta && c.State == TcpState.CloseWait), "o simulador fechar a conexão que saiu", 2);
         await using var mg = new ConexaoMG3000("127.0.0.1", sim.Porta);
         await mg.ConectarAsync();
         await mg.LerVersaoAsync();
